@@ -1,0 +1,9 @@
+using System;
+
+namespace NationalInstruments.LabVIEW
+{
+	// --------------------------
+	// GetValueDelegate
+	// --------------------------
+	internal delegate Object GetValueDelegate(object @object, object[] __unnamed001);
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace NationalInstruments.LabVIEW
+{
+	// --------------------------
+	// InvokeDelegate
+	// --------------------------
+	internal delegate Object InvokeDelegate(object @object, object[] __unnamed001);
+}

@@ -1,0 +1,7 @@
+namespace NationalInstruments.LabVIEW
+{
+	// --------------------------
+	// SetValueDelegate
+	// --------------------------
+	internal delegate void SetValueDelegate(object @object, object value, object[] __unnamed002);
+}
