@@ -57,6 +57,90 @@ namespace NationalInstruments.LabVIEW
       m_runtime = null;
     }
 
+    // What LabVIEW calls at start: sets the module up, creates the runtime and writes the
+    // entry points into functionTable, one pointer-sized slot per entry in declaration order.
+    public unsafe void Initialize(int appDomain, IntPtr functionTable)
+    {
+      Module.DllEnsureInit();
+      m_appDomain = appDomain;
+      m_runtime = new DNRuntime(appDomain);
+      m_instance = this;
+
+      m_dListAssembliesInGAC = new dListAssembliesInGAC(DNListAssembliesInGAC);
+      m_dGetReferencedAssemblies = new dGetReferencedAssemblies(DNGetReferencedAssemblies);
+      m_dFreeAssemblyList = new dFreeAssemblyList(DNFreeAssemblyList);
+      m_dDiscoverAssembly = new dDiscoverAssembly(DNDiscoverAssembly);
+      m_dFreeAssembly = new dFreeAssembly(DNFreeAssembly);
+      m_dLookupAssemblyName = new dLookupAssemblyName(DNLookupAssemblyName);
+      m_dListClassesInAssembly = new dListClassesInAssembly(DNListClassesInAssembly);
+      m_dFreeNamespaceArray = new dFreeNamespaceArray(DNFreeNamespaceArray);
+      m_dGetClassInfo = new dGetClassInfo(DNGetClassInfo);
+      m_dFreeLVClassInfo = new dFreeLVClassInfo(DNFreeLVClassInfo);
+      m_dListMethodsInClass = new dListMethodsInClass(DNListMethodsInClass);
+      m_dFreeLVMethList = new dFreeLVMethList(DNFreeLVMethList);
+      m_dListPropsInClass = new dListPropsInClass(DNListPropsInClass);
+      m_dFreeLVPropList = new dFreeLVPropList(DNFreeLVPropList);
+      m_dListEventsInClass = new dListEventsInClass(DNListEventsInClass);
+      m_dFreeLVEventList = new dFreeLVEventList(DNFreeLVEventList);
+      m_dClassInheritsFrom = new dClassInheritsFrom(DNClassInheritsFrom);
+      m_dGetIconForType = new dGetIconForType(DNGetIconForType);
+      m_dGetRuntimeLicenseKey = new dGetRuntimeLicenseKey(DNGetRuntimeLicenseKey);
+      m_dSetRuntimeLicenseKey = new dSetRuntimeLicenseKey(DNSetRuntimeLicenseKey);
+      m_dCreateInstanceInDomain = new dCreateInstanceInDomain(DNCreateInstanceInDomain);
+      m_dInvokeProperty = new dInvokeProperty(DNInvokeProperty);
+      m_dGetSetField = new dGetSetField(DNGetSetField);
+      m_dInvokeMethod = new dInvokeMethod(DNInvokeMethod);
+      m_dRegisterEvent = new dRegisterEvent(DNRegisterEvent);
+      m_dGetTypeInfoForObject = new dGetTypeInfoForObject(DNGetTypeInfoForObject);
+      m_dFreeLVTypeInfo = new dFreeLVTypeInfo(DNFreeLVTypeInfo);
+      m_dGetIUnknownForObject = new dGetIUnknownForObject(DNGetIUnknownForObject);
+      m_dGetObjectForIUnknown = new dGetObjectForIUnknown(DNGetObjectForIUnknown);
+      m_dConvertToDNType = new dConvertToDNType(DNConvertToDNType);
+      m_dConvertToLVType = new dConvertToLVType(DNConvertToLVType);
+      m_dIsDownCastOK = new dIsDownCastOK(DNIsDownCastOK);
+      m_dCloseInstance = new dCloseInstance(DNCloseInstance);
+
+      Delegate[] entries = new Delegate[] {
+        m_dListAssembliesInGAC,
+        m_dGetReferencedAssemblies,
+        m_dFreeAssemblyList,
+        m_dDiscoverAssembly,
+        m_dFreeAssembly,
+        m_dLookupAssemblyName,
+        m_dListClassesInAssembly,
+        m_dFreeNamespaceArray,
+        m_dGetClassInfo,
+        m_dFreeLVClassInfo,
+        m_dListMethodsInClass,
+        m_dFreeLVMethList,
+        m_dListPropsInClass,
+        m_dFreeLVPropList,
+        m_dListEventsInClass,
+        m_dFreeLVEventList,
+        m_dClassInheritsFrom,
+        m_dGetIconForType,
+        m_dGetRuntimeLicenseKey,
+        m_dSetRuntimeLicenseKey,
+        m_dCreateInstanceInDomain,
+        m_dInvokeProperty,
+        m_dGetSetField,
+        m_dInvokeMethod,
+        m_dRegisterEvent,
+        m_dGetTypeInfoForObject,
+        m_dFreeLVTypeInfo,
+        m_dGetIUnknownForObject,
+        m_dGetObjectForIUnknown,
+        m_dConvertToDNType,
+        m_dConvertToLVType,
+        m_dIsDownCastOK,
+        m_dCloseInstance
+      };
+      for (int i = 0; i < entries.Length; i++)
+      {
+        Marshal.WriteIntPtr(functionTable, i * IntPtr.Size, GetFunctionPointerForDelegate(entries[i]));
+      }
+    }
+
     #endregion
 
     public static CrossDomainServer Instance
@@ -100,7 +184,7 @@ namespace NationalInstruments.LabVIEW
         throw new DNError(1);
       }
 
-      Assembly ret = DNObjUtils.LoadAnAssembly(new string((char*)(assembly->pathChars)), new string((char*)(assembly->nameChars)));
+      Assembly ret = DNObjUtils.LoadAnAssembly(new string((char*)(assembly->nameChars)), new string((char*)(assembly->pathChars)));
       if (ret == null)
       {
         throw new DNError(3);
@@ -114,7 +198,7 @@ namespace NationalInstruments.LabVIEW
       {
         throw new DNError(1);
       }
-      Assembly ret = DNObjUtils.LoadAnAssembly(new string((char*)(assembly->pathChars)), new string((char*)(assembly->nameChars)));
+      Assembly ret = DNObjUtils.LoadAnAssembly(new string((char*)(assembly->m_name)), new string((char*)(assembly->m_location)));
       if (ret == null)
       {
         throw new DNError(3);
@@ -245,6 +329,31 @@ namespace NationalInstruments.LabVIEW
         return err;
       }
       return 0;
+    }
+
+    // Load the assembly LabVIEW names and report what was loaded
+    private unsafe int DNDiscoverAssembly(LVAssembly* lvAssemblyIn, LVAssembly* lvAssemblyOut, int* pIsDifferentAssembly)
+    {
+      int err = 0;
+      try
+      {
+        Assembly asm = GetAssembly(lvAssemblyIn);
+        DNReflect.GetAssembly(asm, lvAssemblyOut);
+        *pIsDifferentAssembly = (asm.FullName == new string((char*)lvAssemblyIn->m_name)) ? 0 : 1;
+      }
+      catch (Exception e)
+      {
+        DNError err0 = DNError.DNErrorFromException(e);
+        if (err0 != null)
+        {
+          err = err0.ErrorCode;
+        }
+        else
+        {
+          err = 2;
+        }
+      }
+      return err;
     }
 
     // Free a specific assembly

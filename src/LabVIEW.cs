@@ -188,6 +188,42 @@ namespace NationalInstruments.LabVIEW
 			else
 				throw new DNError(1000);
 		}
+		// Called by the emitted handler when the event fires: hands LabVIEW one block,
+		//   int cbkInfo[5] (as CallbackInfo.AsArray), int numArgs, int returnValue, int args[numArgs],
+		// where the arguments are object IDs. The callback VI may replace an argument's ID (a by-ref
+		// value) and set returnValue to the ID of the value to return (0 for none).
+		public unsafe object CallLabView(int[] cbkInfo, object[] args, Type returnType)
+		{
+			int header = cbkInfo.Length + 2;
+			int[] block = new int[header + args.Length];
+			Array.Copy(cbkInfo, block, cbkInfo.Length);
+			block[cbkInfo.Length] = args.Length;
+			ObjectId[] ids = new ObjectId[args.Length];
+			for (int i = 0; i < args.Length; i++)
+			{
+				ids[i] = new ObjectId(args[i]);
+				block[header + i] = ids[i].ToNative();
+			}
+			try
+			{
+				fixed (int* pBlock = block)
+				{
+					Module.EventCallbackVICall((byte*)pBlock);
+				}
+				for (int i = 0; i < args.Length; i++)
+				{
+					if (block[header + i] != ids[i].ToNative())
+						args[i] = new ObjectId(block[header + i]).Target;
+				}
+				return new ObjectId(block[cbkInfo.Length + 1]).Target;
+			}
+			finally
+			{
+				foreach (ObjectId id in ids)
+					id.Dispose();
+			}
+		}
+
         private static bool IsVoid(Type t)
         {
             return null == t ? true : m_typeVoid.Equals(t);

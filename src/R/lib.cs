@@ -164,17 +164,56 @@ namespace NationalInstruments.LabVIEW
 				Monitor.Exit(m_lock);
 			}
 		}
+
+		// The control that owns key, while it lives; else null.
+		public System.ComponentModel.ISynchronizeInvoke LookupControl(Object key)
+		{
+			if (key == null)
+				return null;
+			Monitor.Enter(m_lock);
+			try 
+			{
+				object handle = m_syncInvokeTable[key];
+				if (handle == null)
+					return null;
+				return ((System.Runtime.InteropServices.GCHandle)handle).Target as System.ComponentModel.ISynchronizeInvoke;
+			} 
+			finally 
+			{
+				Monitor.Exit(m_lock);
+			}
+		}
+
+		public void RemoveControl(Object key)
+		{
+			if (key == null)
+				return;
+			Monitor.Enter(m_lock);
+			try 
+			{
+				object handle = m_syncInvokeTable[key];
+				if (handle != null)
+				{
+					((System.Runtime.InteropServices.GCHandle)handle).Free();
+					m_syncInvokeTable.Remove(key);
+				}
+			} 
+			finally 
+			{
+				Monitor.Exit(m_lock);
+			}
+		}
 	}
 	#endregion
 }
 
-namespace c
+namespace NationalInstruments.LabVIEW.Fusion
 {
 	// FusionFunctions
 	internal sealed class FusionFunctions
 	{
 		[System.Runtime.InteropServices.DllImport("fusion.dll", EntryPoint = "CreateAssemblyEnum")]
 		[System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.ForwardRef)]
-		public static extern int CreateAssemblyEnum(ref NationalInstruments.LabVIEW.IAssemblyEnum ppEnum, IntPtr pUnkReserved, NationalInstruments.LabVIEW.IAssemblyName pName, AssemblyCacheFlags flags, IntPtr pvReserved);
+		public static extern int CreateAssemblyEnum(out NationalInstruments.LabVIEW.IAssemblyEnum ppEnum, IntPtr pUnkReserved, NationalInstruments.LabVIEW.IAssemblyName pName, AssemblyCacheFlags flags, IntPtr pvReserved);
 	}
 }

@@ -185,6 +185,49 @@ namespace NationalInstruments.LabVIEW
             info.AddValue("m_innerException", m_innerException, typeof(ExceptionCarrier));
         }
 
+        /// <summary>
+        /// The DNError for any exception: the DNError itself, the inner exception of a
+        /// TargetInvocationException, else a new DNError carrying the exception
+        /// </summary>
+        /// <param name="e">The exception caught at the LabVIEW boundary</param>
+        public static DNError DNErrorFromException(Exception e)
+        {
+            DNError err = e as DNError;
+            if (err != null)
+            {
+                return (err);
+            }
+            if (e is System.Reflection.TargetInvocationException && e.InnerException != null)
+            {
+                return (DNErrorFromException(e.InnerException));
+            }
+            return (new DNError(e));
+        }
+
+        /// <summary>
+        /// Puts the message, with the internal exception's detailed message, into a new LabVIEW string handle
+        /// </summary>
+        /// <param name="err">The error to report</param>
+        /// <param name="errStrOut">Where the new handle goes; may be null</param>
+        /// <returns>The error code</returns>
+        public static unsafe int ExtractErrorMsg(DNError err, LStr*** errStrOut)
+        {
+            if (errStrOut != null)
+            {
+                StringBuilder sb = new StringBuilder(err.Message);
+                if (err.HasInnerException)
+                {
+                    if (sb.Length > 0)
+                    {
+                        sb.Append("\n");
+                    }
+                    sb.Append(err.InnerException.DetailedMessage);
+                }
+                *errStrOut = LVConvert.ToLStr(sb.ToString(), null);
+            }
+            return (err.ErrorCode);
+        }
+
         override public String ToString()
         {
 

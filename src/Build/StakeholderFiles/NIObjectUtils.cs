@@ -38,6 +38,11 @@ namespace NationalInstruments.LabVIEW
             m_ref = reference;
         }
 
+        public ObjectId(int reference)
+        {
+            m_ref = new IntPtr(reference);
+        }
+
         public int ToNative()
         {
             return ((int)((IntPtr)m_ref).ToInt64());
@@ -789,7 +794,8 @@ namespace NationalInstruments.LabVIEW
         {
             if (pTypeInfo != null)
             {
-                uint busName, busNS, langType, langNS, asmName, asmVer, enumPtr;
+                ushort* busName, busNS, langType, langNS, asmName, asmVer;
+                LVEnumInfo* enumPtr;
 
                 busName = pTypeInfo->busName;
                 busNS = pTypeInfo->busNS;
@@ -799,40 +805,40 @@ namespace NationalInstruments.LabVIEW
                 asmVer = pTypeInfo->asmVersion;
                 enumPtr = pTypeInfo->enumPtr;
 
-                if (busName != 0)
+                if (busName != null)
                 {
                     FreeUnicodeString(busName);
-                    pTypeInfo->busName = 0;
+                    pTypeInfo->busName = null;
                 }
-                if (busNS != 0)
+                if (busNS != null)
                 {
                     FreeUnicodeString(busNS);
-                    pTypeInfo->busNS = 0;
+                    pTypeInfo->busNS = null;
                 }
-                if (langType != 0)
+                if (langType != null)
                 {
                     FreeUnicodeString(langType);
-                    pTypeInfo->langType = 0;
+                    pTypeInfo->langType = null;
                 }
-                if (langNS != 0)
+                if (langNS != null)
                 {
                     FreeUnicodeString(langNS);
-                    pTypeInfo->langNS = 0;
+                    pTypeInfo->langNS = null;
                 }
-                if (asmVer != 0)
+                if (asmVer != null)
                 {
                     FreeUnicodeString(asmVer);
-                    pTypeInfo->asmVersion = 0;
+                    pTypeInfo->asmVersion = null;
                 }
-                if (asmName != 0)
+                if (asmName != null)
                 {
                     FreeUnicodeString(asmName);
-                    pTypeInfo->asmName = 0;
+                    pTypeInfo->asmName = null;
                 }
-                if (enumPtr != 0)
+                if (enumPtr != null)
                 {
                     FreeLVEnumInfo(enumPtr);
-                    pTypeInfo->enumPtr = 0;
+                    pTypeInfo->enumPtr = null;
                 }
             }
         }

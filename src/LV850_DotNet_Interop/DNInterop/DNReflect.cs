@@ -70,7 +70,7 @@ namespace NationalInstruments.LabVIEW
             {
                 // Get the name of the Assembly
                 pAssembly->m_name = DNObjUtils.ToUnicodeString(assemblyName.FullName);
-                pAssembly->m_location = 0;
+                pAssembly->m_location = null;
             }
             catch(Exception)
             {
@@ -85,19 +85,19 @@ namespace NationalInstruments.LabVIEW
         {
             if (pAssembly != null)
             {
-                uint str;
-                str = (uint)(*pAssembly).m_name;
-                if (str != 0)
+                ushort* str;
+                str = (*pAssembly).m_name;
+                if (str != null)
                 {
                     DNObjUtils.FreeUnicodeString(str);
-                    (*pAssembly).m_name = 0;
+                    (*pAssembly).m_name = null;
                 }
 
-                str = (uint)(*pAssembly).m_location;
-                if (str != 0)
+                str = (*pAssembly).m_location;
+                if (str != null)
                 {
                     DNObjUtils.FreeUnicodeString(str);
-                    (*pAssembly).m_location = 0;
+                    (*pAssembly).m_location = null;
                 }
             }
         }
@@ -224,14 +224,14 @@ namespace NationalInstruments.LabVIEW
                 // All Value types have a default constructor that is not implemented in reflection code.
                 // To make it easier for the LabVIEW programmer, add a constructor to the list, and to
                 // the code that will call the object constructor.
-                pMethList->m_pArray = DNObjUtils.Malloc((uint)((nNumOfEntries * sizeof(int)) 
-                                    + sizeof(int)));
+                pMethList->m_pArray = DNObjUtils.Malloc((uint)((nNumOfEntries * sizeof(IntPtr)) 
+                                    + sizeof(IntPtr)));
                 // List Name and Object Name are the same
                 AddMethod(pMethList, type.Name, type, null, 0);
             }
             else
             {
-                pMethList->m_pArray = DNObjUtils.Malloc((uint)(nNumOfEntries * sizeof(int)));
+                pMethList->m_pArray = DNObjUtils.Malloc((uint)(nNumOfEntries * sizeof(IntPtr)));
             }            
             for (i=0; i < nNumOfEntries; i++)
             {

@@ -68,6 +68,60 @@ namespace NationalInstruments.LabVIEW
         }
 
         //*********************************************************************
+        // Creates an instance of type with the public constructor that matches the
+        // parameters, under the runtime or design-time license context.
+        //*********************************************************************
+        public void CreateInstance([MarshalAs(UnmanagedType.U1)] bool isDesigntime, System.Type type,
+            int[] flags, ref ObjectId[] parameters, ref ObjectId instance)
+        {
+            LicenseContext savedContext = LicenseManager.CurrentContext;
+            try
+            {
+                object[] args = new object[parameters.Length];
+                for (int i = 0; i < parameters.Length; i++)
+                {
+                    args[i] = parameters[i].Target;
+                }
+
+                object result;
+                LicenseManager.CurrentContext = isDesigntime ? m_designtimeLicenseContext : m_runtimeLicenseContext;
+                if (type.IsValueType && args.Length == 0)
+                {
+                    // The default constructor of a value type is not in reflection.
+                    result = Activator.CreateInstance(type);
+                }
+                else
+                {
+                    result = Activator.CreateInstance(type, args);
+                }
+
+                // Hand back the by-ref results.
+                for (int i = 0; i < parameters.Length; i++)
+                {
+                    if ((flags[i] & (int)ParameterFlags.IsOut) != 0)
+                    {
+                        parameters[i] = new ObjectId(args[i]);
+                    }
+                }
+                instance = new ObjectId(result);
+            }
+            catch (DNError)
+            {
+                throw;
+            }
+            catch (Exception e)
+            {
+                StringBuilder builder = new StringBuilder();
+                builder.AppendFormat("Error creating instance of {0}", type.FullName);
+                throw new DNError(builder.ToString(), e);
+            }
+            finally
+            {
+                LicenseManager.CurrentContext = savedContext;
+            }
+        }
+
+        //*********************************************************************
         // Destroys the VI's object ID.
         //*********************************************************************
         public void FreeInstance(ObjectId objectId, int removeObjFromSyncInvokeTable)
@@ -277,6 +331,94 @@ namespace NationalInstruments.LabVIEW
             {
                 StringBuilder builder = new StringBuilder();
                 builder.AppendFormat("Error accessing field {0}.{1}", type.FullName, fieldName);
+                if (invokeType != (int)MethodInvokeType.FromScript)
+                    builder.AppendFormat(" of {0}", objectId.ToString());
+                throw new DNError(builder.ToString(), e);
+            }
+        }
+
+        //*********************************************************************
+        // Invokes a method; the parameter flagged IsRetVal takes the return value.
+        //*********************************************************************
+        public void InvokeMethod(int invokeType, System.Type type, ObjectId objectId, string methodName,
+            System.Type[] paramTypes, int[] flags, ref ObjectId[] parameters)
+        {
+            try
+            {
+                int retValIndex = -1;
+                ArrayList argTypes = new ArrayList();
+                ArrayList args = new ArrayList();
+                for (int i = 0; i < parameters.Length; i++)
+                {
+                    if ((flags[i] & (int)ParameterFlags.IsRetVal) != 0)
+                    {
+                        retValIndex = i;
+                    }
+                    else
+                    {
+                        argTypes.Add(paramTypes[i]);
+                        args.Add(parameters[i].Target);
+                    }
+                }
+
+                BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.FlattenHierarchy |
+                    (invokeType == (int)MethodInvokeType.FromScript ? BindingFlags.Static : BindingFlags.Instance);
+                MethodInfo mInfo = LookupMethodInfo(type, methodName,
+                    (System.Type[])argTypes.ToArray(typeof(System.Type)), bindingFlags);
+                if (mInfo == null)
+                    throw new DNError(1058);
+
+                object target = null;
+                ISynchronizeInvoke syncInvoke = null;
+                if (invokeType != (int)MethodInvokeType.FromScript)
+                {
+                    target = objectId.Target;
+                    if (!System.Runtime.Remoting.RemotingServices.IsTransparentProxy(target))
+                    {
+                        syncInvoke = target as ISynchronizeInvoke;
+                    }
+                    if (syncInvoke == null)
+                    {
+                        syncInvoke = m_syncInvokeTable.LookupControl(target);
+                    }
+                }
+
+                object[] argArray = args.ToArray();
+                object result;
+                if (syncInvoke != null && syncInvoke.InvokeRequired)
+                {
+                    InvokeDelegate invoke = new InvokeDelegate(mInfo.Invoke);
+                    result = syncInvoke.Invoke(invoke, new Object[2] {target, argArray});
+                }
+                else
+                {
+                    result = mInfo.Invoke(target, argArray);
+                }
+
+                // By-ref and out values come back as new object IDs.
+                for (int i = 0, j = 0; i < parameters.Length; i++)
+                {
+                    if (i == retValIndex)
+                        continue;
+                    if (paramTypes[i].IsByRef)
+                    {
+                        parameters[i] = new ObjectId(argArray[j]);
+                    }
+                    j++;
+                }
+                if (retValIndex >= 0)
+                {
+                    parameters[retValIndex] = new ObjectId(result);
+                }
+            }
+            catch (DNError)
+            {
+                throw;
+            }
+            catch (Exception e)
+            {
+                StringBuilder builder = new StringBuilder();
+                builder.AppendFormat("Error invoking method {0}.{1}", type.FullName, methodName);
                 if (invokeType != (int)MethodInvokeType.FromScript)
                     builder.AppendFormat(" of {0}", objectId.ToString());
                 throw new DNError(builder.ToString(), e);

@@ -12,7 +12,7 @@ namespace NationalInstruments.LabVIEW
 		{
 			IAssemblyEnum ret = null;
 			int hr = FusionFunctions.CreateAssemblyEnum(
-                ref ret,
+                out ret,
 				IntPtr.Zero,
 				null,
 				AssemblyCacheFlags.GAC,

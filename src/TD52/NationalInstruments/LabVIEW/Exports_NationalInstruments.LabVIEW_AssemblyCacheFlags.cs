@@ -1,6 +1,6 @@
 using System;
 
-namespace c {
+namespace NationalInstruments.LabVIEW.Fusion {
 	// --------------------------
 	// AssemblyCacheFlags
 	// --------------------------

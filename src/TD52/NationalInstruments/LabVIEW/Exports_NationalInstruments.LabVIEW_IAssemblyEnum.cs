@@ -14,7 +14,7 @@ namespace NationalInstruments.LabVIEW
 	{
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetNextAssembly(IntPtr pvReserved, ref IAssemblyName ppName, int flags);
+		int GetNextAssembly(IntPtr pvReserved, out IAssemblyName ppName, int flags);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
 		int Reset();

@@ -67,14 +67,14 @@ namespace NationalInstruments.LabVIEW
 		int Finalize();
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetDisplayName(StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
+		int GetDisplayName([MarshalAs(UnmanagedType.LPWStr)] StringBuilder pDisplayName, ref int pccDisplayName, int displayFlags);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
 		int Reserved(ref Guid guid, object obj1, object obj2, string string1, long llFlags, IntPtr pvReserved,
 			int cbReserved, ref IntPtr ppv);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		int GetName(ref int pccBuffer, StringBuilder pwzName);
+		int GetName(ref int pccBuffer, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder pwzName);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
 		int GetVersion(ref int versionHi, ref int versionLow);
