@@ -80,6 +80,7 @@ namespace NationalInstruments.LabVIEW.Tests
         }
 
         public static LVAssembly* Mscorlib = Asm(typeof(object).Assembly.FullName);
+        public const string WindowsForms = "System.Windows.Forms, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089";
 
         public static string Text(LStr** handle)
         {
