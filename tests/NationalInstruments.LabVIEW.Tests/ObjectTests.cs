@@ -42,7 +42,7 @@ namespace NationalInstruments.LabVIEW.Tests
         }
 
         // Parameters are mscorlib types; data holds object IDs in and out.
-        private static int Invoke(int invokeType, LVAssembly* asm, string type, int id, string method, string[] types, int[] flags, int[] data, out string error)
+        internal static int Invoke(int invokeType, LVAssembly* asm, string type, int id, string method, string[] types, int[] flags, int[] data, out string error)
         {
             IntPtr* assemblies = stackalloc IntPtr[types.Length];
             IntPtr* names = stackalloc IntPtr[types.Length];
