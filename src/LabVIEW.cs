@@ -188,6 +188,7 @@ namespace NationalInstruments.LabVIEW
 			else
 				throw new DNError(1000);
 		}
+
 		// Called by the emitted handler when the event fires: hands LabVIEW one block,
 		//   int cbkInfo[5] (as CallbackInfo.AsArray), int numArgs, int returnValue, int args[numArgs],
 		// where the arguments are object IDs. The callback VI may replace an argument's ID (a by-ref
