@@ -63,6 +63,14 @@ static uint32_t Release(Object *self)
     return refs;
 }
 
+static void InitObject(Object *self, void **vtable, const GUID *iid, void (*destroy)(Object *))
+{
+    self->vtable = vtable;
+    self->iid = iid;
+    self->refs = 1;
+    self->destroy = destroy;
+}
+
 static HRESULT NotImplemented(void)
 {
     return E_NOTIMPL;
@@ -156,10 +164,7 @@ static HRESULT GetNextAssembly(AssemblyEnum *self, void *reserved, Object **ppNa
     AssemblyName *name = calloc(1, sizeof(AssemblyName));
     if (name == NULL)
         return E_OUTOFMEMORY;
-    name->base.vtable = nameVtable;
-    name->base.iid = &IID_IAssemblyName;
-    name->base.refs = 1;
-    name->base.destroy = DestroyName;
+    InitObject(&name->base, nameVtable, &IID_IAssemblyName, DestroyName);
     name->name = strndup(entry, slash - entry);
     name->version = strndup(slash + 1, first - slash - 1);
     name->culture = strndup(first + 1, last - first - 1);
@@ -204,10 +209,7 @@ HRESULT CreateAssemblyEnum(Object **ppEnum, void *pUnkReserved, Object *pName, u
     AssemblyEnum *assemblyEnum = calloc(1, sizeof(AssemblyEnum));
     if (assemblyEnum == NULL)
         return E_OUTOFMEMORY;
-    assemblyEnum->base.vtable = enumVtable;
-    assemblyEnum->base.iid = &IID_IAssemblyEnum;
-    assemblyEnum->base.refs = 1;
-    assemblyEnum->base.destroy = DestroyEnum;
+    InitObject(&assemblyEnum->base, enumVtable, &IID_IAssemblyEnum, DestroyEnum);
 
     const char *gac = getenv("FUSION_GAC_DIR");
     if (gac == NULL || *gac == 0)
