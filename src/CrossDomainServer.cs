@@ -66,74 +66,41 @@ namespace NationalInstruments.LabVIEW
       m_runtime = new DNRuntime(appDomain);
       m_instance = this;
 
-      m_dListAssembliesInGAC = new dListAssembliesInGAC(DNListAssembliesInGAC);
-      m_dGetReferencedAssemblies = new dGetReferencedAssemblies(DNGetReferencedAssemblies);
-      m_dFreeAssemblyList = new dFreeAssemblyList(DNFreeAssemblyList);
-      m_dDiscoverAssembly = new dDiscoverAssembly(DNDiscoverAssembly);
-      m_dFreeAssembly = new dFreeAssembly(DNFreeAssembly);
-      m_dLookupAssemblyName = new dLookupAssemblyName(DNLookupAssemblyName);
-      m_dListClassesInAssembly = new dListClassesInAssembly(DNListClassesInAssembly);
-      m_dFreeNamespaceArray = new dFreeNamespaceArray(DNFreeNamespaceArray);
-      m_dGetClassInfo = new dGetClassInfo(DNGetClassInfo);
-      m_dFreeLVClassInfo = new dFreeLVClassInfo(DNFreeLVClassInfo);
-      m_dListMethodsInClass = new dListMethodsInClass(DNListMethodsInClass);
-      m_dFreeLVMethList = new dFreeLVMethList(DNFreeLVMethList);
-      m_dListPropsInClass = new dListPropsInClass(DNListPropsInClass);
-      m_dFreeLVPropList = new dFreeLVPropList(DNFreeLVPropList);
-      m_dListEventsInClass = new dListEventsInClass(DNListEventsInClass);
-      m_dFreeLVEventList = new dFreeLVEventList(DNFreeLVEventList);
-      m_dClassInheritsFrom = new dClassInheritsFrom(DNClassInheritsFrom);
-      m_dGetIconForType = new dGetIconForType(DNGetIconForType);
-      m_dGetRuntimeLicenseKey = new dGetRuntimeLicenseKey(DNGetRuntimeLicenseKey);
-      m_dSetRuntimeLicenseKey = new dSetRuntimeLicenseKey(DNSetRuntimeLicenseKey);
-      m_dCreateInstanceInDomain = new dCreateInstanceInDomain(DNCreateInstanceInDomain);
-      m_dInvokeProperty = new dInvokeProperty(DNInvokeProperty);
-      m_dGetSetField = new dGetSetField(DNGetSetField);
-      m_dInvokeMethod = new dInvokeMethod(DNInvokeMethod);
-      m_dRegisterEvent = new dRegisterEvent(DNRegisterEvent);
-      m_dGetTypeInfoForObject = new dGetTypeInfoForObject(DNGetTypeInfoForObject);
-      m_dFreeLVTypeInfo = new dFreeLVTypeInfo(DNFreeLVTypeInfo);
-      m_dGetIUnknownForObject = new dGetIUnknownForObject(DNGetIUnknownForObject);
-      m_dGetObjectForIUnknown = new dGetObjectForIUnknown(DNGetObjectForIUnknown);
-      m_dConvertToDNType = new dConvertToDNType(DNConvertToDNType);
-      m_dConvertToLVType = new dConvertToLVType(DNConvertToLVType);
-      m_dIsDownCastOK = new dIsDownCastOK(DNIsDownCastOK);
-      m_dCloseInstance = new dCloseInstance(DNCloseInstance);
-
+      // Each entry, in declaration order: slot 0 m_dListAssembliesInGAC ... slot 32 m_dCloseInstance.
       Delegate[] entries = new Delegate[] {
-        m_dListAssembliesInGAC,
-        m_dGetReferencedAssemblies,
-        m_dFreeAssemblyList,
-        m_dDiscoverAssembly,
-        m_dFreeAssembly,
-        m_dLookupAssemblyName,
-        m_dListClassesInAssembly,
-        m_dFreeNamespaceArray,
-        m_dGetClassInfo,
-        m_dFreeLVClassInfo,
-        m_dListMethodsInClass,
-        m_dFreeLVMethList,
-        m_dListPropsInClass,
-        m_dFreeLVPropList,
-        m_dListEventsInClass,
-        m_dFreeLVEventList,
-        m_dClassInheritsFrom,
-        m_dGetIconForType,
-        m_dGetRuntimeLicenseKey,
-        m_dSetRuntimeLicenseKey,
-        m_dCreateInstanceInDomain,
-        m_dInvokeProperty,
-        m_dGetSetField,
-        m_dInvokeMethod,
-        m_dRegisterEvent,
-        m_dGetTypeInfoForObject,
-        m_dFreeLVTypeInfo,
-        m_dGetIUnknownForObject,
-        m_dGetObjectForIUnknown,
-        m_dConvertToDNType,
-        m_dConvertToLVType,
-        m_dIsDownCastOK,
-        m_dCloseInstance
+        m_dListAssembliesInGAC = new dListAssembliesInGAC(DNListAssembliesInGAC),
+        m_dGetReferencedAssemblies = new dGetReferencedAssemblies(DNGetReferencedAssemblies),
+        m_dFreeAssemblyList = new dFreeAssemblyList(DNFreeAssemblyList),
+        m_dDiscoverAssembly = new dDiscoverAssembly(DNDiscoverAssembly),
+        m_dFreeAssembly = new dFreeAssembly(DNFreeAssembly),
+        m_dLookupAssemblyName = new dLookupAssemblyName(DNLookupAssemblyName),
+        m_dListClassesInAssembly = new dListClassesInAssembly(DNListClassesInAssembly),
+        m_dFreeNamespaceArray = new dFreeNamespaceArray(DNFreeNamespaceArray),
+        m_dGetClassInfo = new dGetClassInfo(DNGetClassInfo),
+        m_dFreeLVClassInfo = new dFreeLVClassInfo(DNFreeLVClassInfo),
+        m_dListMethodsInClass = new dListMethodsInClass(DNListMethodsInClass),
+        m_dFreeLVMethList = new dFreeLVMethList(DNFreeLVMethList),
+        m_dListPropsInClass = new dListPropsInClass(DNListPropsInClass),
+        m_dFreeLVPropList = new dFreeLVPropList(DNFreeLVPropList),
+        m_dListEventsInClass = new dListEventsInClass(DNListEventsInClass),
+        m_dFreeLVEventList = new dFreeLVEventList(DNFreeLVEventList),
+        m_dClassInheritsFrom = new dClassInheritsFrom(DNClassInheritsFrom),
+        m_dGetIconForType = new dGetIconForType(DNGetIconForType),
+        m_dGetRuntimeLicenseKey = new dGetRuntimeLicenseKey(DNGetRuntimeLicenseKey),
+        m_dSetRuntimeLicenseKey = new dSetRuntimeLicenseKey(DNSetRuntimeLicenseKey),
+        m_dCreateInstanceInDomain = new dCreateInstanceInDomain(DNCreateInstanceInDomain),
+        m_dInvokeProperty = new dInvokeProperty(DNInvokeProperty),
+        m_dGetSetField = new dGetSetField(DNGetSetField),
+        m_dInvokeMethod = new dInvokeMethod(DNInvokeMethod),
+        m_dRegisterEvent = new dRegisterEvent(DNRegisterEvent),
+        m_dGetTypeInfoForObject = new dGetTypeInfoForObject(DNGetTypeInfoForObject),
+        m_dFreeLVTypeInfo = new dFreeLVTypeInfo(DNFreeLVTypeInfo),
+        m_dGetIUnknownForObject = new dGetIUnknownForObject(DNGetIUnknownForObject),
+        m_dGetObjectForIUnknown = new dGetObjectForIUnknown(DNGetObjectForIUnknown),
+        m_dConvertToDNType = new dConvertToDNType(DNConvertToDNType),
+        m_dConvertToLVType = new dConvertToLVType(DNConvertToLVType),
+        m_dIsDownCastOK = new dIsDownCastOK(DNIsDownCastOK),
+        m_dCloseInstance = new dCloseInstance(DNCloseInstance)
       };
       for (int i = 0; i < entries.Length; i++)
       {
