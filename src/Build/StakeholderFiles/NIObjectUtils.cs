@@ -727,7 +727,10 @@ namespace NationalInstruments.LabVIEW
             {
                 if (assemblyName.Length > 0)
                 {
-                    CompInfoAssemblyResolver.RegisterAssemblyPath(assemblyName, assemblyPath);
+                    if (assemblyPath.Length > 0)
+                    {
+                        CompInfoAssemblyResolver.RegisterAssemblyPath(assemblyName, assemblyPath);
+                    }
                     assembly = Assembly.Load(assemblyName);
                 }
             }
