@@ -6,53 +6,53 @@ internal partial class Module
 {
 
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int EventCallbackVICall(byte* p0);
+    public static unsafe extern int EventCallbackVICall(byte* block);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
     public static extern uint MilliSecs();
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int GetLVTypeDescriptorByKind(int p0, IlvTypeDescriptor** p1);
+    public static unsafe extern int GetLVTypeDescriptorByKind(int kind, IlvTypeDescriptor** td);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int DNGetClassInstanceFromCookie(LVContext* p0, uint p1, int* p2, int* p3);
+    public static unsafe extern int DNGetClassInstanceFromCookie(LVContext* context, uint cookie, int* appDomain, int* objectId);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int DSDisposeHandle(void* p0);
+    public static unsafe extern int DSDisposeHandle(void* handle);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern byte** PathToCString(PathRef* p0);
+    public static unsafe extern byte** PathToCString(PathRef* path);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int FIsAPath(PathRef* p0);
+    public static unsafe extern int FIsAPath(PathRef* path);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int DSDisposePtr(void* p0);
+    public static unsafe extern int DSDisposePtr(void* ptr);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern void MoveBlock(void* p0, void* p1, uint p2);
+    public static unsafe extern void MoveBlock(void* source, void* destination, uint size);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern byte** DSNewHandle(uint p0);
+    public static unsafe extern byte** DSNewHandle(uint size);
     [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern uint strlen(sbyte* p0);
+    public static unsafe extern uint strlen(sbyte* str);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern PathRef* FEmptyPath(PathRef* p0);
+    public static unsafe extern PathRef* FEmptyPath(PathRef* path);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int FTextToPath(byte* p0, int p1, PathRef** p2);
+    public static unsafe extern int FTextToPath(byte* text, int length, PathRef** path);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern void FDestroyPath(PathRef** p0);
+    public static unsafe extern void FDestroyPath(PathRef** path);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int DNAllocCookieForObject(int p0, int p1, int p2, uint* p3);
+    public static unsafe extern int DNAllocCookieForObject(int appDomain, int objectId, int flags, uint* cookie);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
     public static unsafe extern int InitLvVarToDNTypeAndGetContents(int p0, LVTypeInfo* p1, LvVariant** p2, IlvTypeDescriptor** p3, void** p4);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static extern int DNReleaseCookie(uint p0);
+    public static extern int DNReleaseCookie(uint cookie);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern byte** DSNewHClr(uint p0);
+    public static unsafe extern byte** DSNewHClr(uint size);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int DSSetHSzClr(void* p0, uint p1);
+    public static unsafe extern int DSSetHSzClr(void* handle, uint size);
     [DllImport("LabVIEW", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
     public static unsafe extern int BSTRToLVStr(ushort* p0, int p1, short p2, void* p3, int p4);
     [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern void* malloc(uint p0);
+    public static unsafe extern void* malloc(uint size);
     [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern void free(void* p0);
+    public static unsafe extern void free(void* ptr);
     [DllImport("kernel32"), SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint milliseconds);
     [DllImport("kernel32"), SuppressUnmanagedCodeSecurity]
-    public static unsafe extern int InterlockedExchange(int* p0, int p1);
+    public static unsafe extern int InterlockedExchange(int* target, int value);
     [DllImport("kernel32"), SuppressUnmanagedCodeSecurity]
     public static extern uint GetCurrentThreadId();
 
