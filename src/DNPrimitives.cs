@@ -8,28 +8,28 @@ using System;
 /// There are many ObjectRef not otherwise supported. To support marshalling these types from LV we need
 /// explicit class support.
 /// </summary>
-class __boxed_System_UInt32 { public uint _val; }
+class BoxedUInt32 { public uint _val; }
 
-class __boxed_System_Int32 { public int _val; }
+class BoxedInt32 { public int _val; }
 
-class __boxed_System_Byte { public Byte _val; }
+class BoxedByte { public Byte _val; }
 
-class __boxed_System_SByte { public SByte _val; }
+class BoxedSByte { public SByte _val; }
 
-class __boxed_System_Char { public Char _val; }
+class BoxedChar { public Char _val; }
 
-class __boxed_System_UInt16 { public UInt16 _val; }
+class BoxedUInt16 { public UInt16 _val; }
 
-class __boxed_System_Int16 { public Int16 _val; }
+class BoxedInt16 { public Int16 _val; }
 
-class __boxed_System_UInt64 { public UInt64 _val; }
+class BoxedUInt64 { public UInt64 _val; }
 
-class __boxed_System_Int64 { public Int64 _val; }
+class BoxedInt64 { public Int64 _val; }
 
-class __boxed_System_Single { public float _val; }
+class BoxedSingle { public float _val; }
 
-class __boxed_System_Double { public Double _val; }
+class BoxedDouble { public Double _val; }
 
-class __boxed_System_Decimal { public Decimal _val; }
+class BoxedDecimal { public Decimal _val; }
 
-class __boxed_System_Boolean { public Boolean _val; }
+class BoxedBoolean { public Boolean _val; }

@@ -5,5 +5,5 @@ namespace NationalInstruments.LabVIEW
 	// --------------------------
 	// GetValueDelegate
 	// --------------------------
-	internal delegate Object GetValueDelegate(object @object, object[] __unnamed001);
+	internal delegate Object GetValueDelegate(object @object, object[] index);
 }

@@ -5,5 +5,5 @@ namespace NationalInstruments.LabVIEW
 	// --------------------------
 	// InvokeDelegate
 	// --------------------------
-	internal delegate Object InvokeDelegate(object @object, object[] __unnamed001);
+	internal delegate Object InvokeDelegate(object @object, object[] parameters);
 }

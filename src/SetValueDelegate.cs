@@ -3,5 +3,5 @@ namespace NationalInstruments.LabVIEW
 	// --------------------------
 	// SetValueDelegate
 	// --------------------------
-	internal delegate void SetValueDelegate(object @object, object value, object[] __unnamed002);
+	internal delegate void SetValueDelegate(object @object, object value, object[] index);
 }
