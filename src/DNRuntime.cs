@@ -449,29 +449,29 @@ namespace NationalInstruments.LabVIEW
                     guidString = viCBRef.ToString() + "@" + cookie.ToString() + "@" + guid.ToString();
 
                     // Create a string version of the VI Ref and Cookie
-                    string guid1 = viCBRef.ToString() + "@" + cookie.ToString();
+                    string viCookieKey = viCBRef.ToString() + "@" + cookie.ToString();
                     lock (m_guidTableLock)
                     {
-                        m_guidTable[guid1] = guidString;
+                        m_guidTable[viCookieKey] = guidString;
                     }
                 }
                 else
                 {
-                    string guid1 = viCBRef.ToString() + "@" + cookie.ToString();
-                    guidString = (string)m_guidTable[guid1];
+                    string viCookieKey = viCBRef.ToString() + "@" + cookie.ToString();
+                    guidString = (string)m_guidTable[viCookieKey];
                     if (guidString != null)
                     {
                         // Remove the GUID from the hash
                         lock (m_guidTableLock)
                         {
-                            m_guidTable.Remove(guid1);
+                            m_guidTable.Remove(viCookieKey);
                         }
                     }
                 }
 
                 // Register or unregister the callback
                 string typeName = type.Name + "_" + eventName + guidString;
-                string typeName2 = type.Name + "_" + eventName;
+                string methodName = type.Name + "_" + eventName;
 
                 Type delegateType = eInfo.EventHandlerType;
                 Type t = null;
@@ -544,7 +544,7 @@ namespace NationalInstruments.LabVIEW
 
                         t = CallbackHandler.CreateCallbackHandler(module,
                             typeName, 
-                            typeName2, 
+                            methodName, 
                             argTypes, returnType,
                             ref callbackInfo);
                     }
@@ -563,7 +563,7 @@ namespace NationalInstruments.LabVIEW
                 if (t == null) return;
 
                 // Create object
-                MethodInfo methInfo = t.GetMethod(typeName2);
+                MethodInfo methInfo = t.GetMethod(methodName);
                 if (methInfo == null)
                     throw new DNError(1000);
 

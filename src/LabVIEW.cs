@@ -33,11 +33,11 @@ namespace NationalInstruments.LabVIEW
 			if (null != ctorInfo && ctorInfo.IsPublic)
 			{
 				Type[] parameters = new Type[3];
-				Type voidType = typeof(CallbackHandler);
+				Type handlerType = typeof(CallbackHandler);
 				parameters[0] = typeof(int[]);
 				parameters[1] = typeof(object[]);
 				parameters[2] = typeof(Type);
-				MethodInfo callLVmethod = voidType.GetMethod("CallLabView", parameters);
+				MethodInfo callLVmethod = handlerType.GetMethod("CallLabView", parameters);
 				if (callLVmethod == null)
 					throw new DNError(1000);
 				MethodInfo cInitParams = typeof(Array).GetMethod("Initialize", Type.EmptyTypes);
@@ -51,7 +51,7 @@ namespace NationalInstruments.LabVIEW
 				ILGenerator il = mB.GetILGenerator();
 
 				int[] cbkval = lvCbkInfo.AsArray();
-				int nrArgs = cbkval.Length;
+				int nrCbkVals = cbkval.Length;
 				
 				LocalBuilder lvCbkParamArray = il.DeclareLocal(typeof(int[]));
 				LocalBuilder lvParamArray = il.DeclareLocal(typeof(object[]));
@@ -68,13 +68,13 @@ namespace NationalInstruments.LabVIEW
                 }
 				LocalBuilder myHandler = il.DeclareLocal(typeof(CallbackHandler));
 
-				il.Emit(OpCodes.Ldc_I4, nrArgs);
+				il.Emit(OpCodes.Ldc_I4, nrCbkVals);
 				il.Emit(OpCodes.Newarr, typeof(int));
 				il.Emit(OpCodes.Stloc, lvCbkParamArray);
 
 				il.Emit(OpCodes.Ldloc, lvCbkParamArray);
 				il.EmitCall(OpCodes.Call, cInitParams, null);
-				for (int i = 0; i < nrArgs; i++)
+				for (int i = 0; i < nrCbkVals; i++)
 				{
 					il.Emit(OpCodes.Ldloc, lvCbkParamArray);
 					il.Emit(OpCodes.Ldc_I4, i);
@@ -159,17 +159,17 @@ namespace NationalInstruments.LabVIEW
 				{
 					if (returnType.IsValueType)
 					{
-						Label labRetNoNull = il.DefineLabel();
-						Label labRetIsNull = il.DefineLabel();
+						Label labRetNull = il.DefineLabel();
+						Label labRetDone = il.DefineLabel();
 						il.Emit(OpCodes.Dup);
-						il.Emit(OpCodes.Brfalse, labRetNoNull);
+						il.Emit(OpCodes.Brfalse, labRetNull);
 						il.Emit(OpCodes.Unbox, returnType);
 						il.Emit(OpCodes.Ldobj, returnType);
-						il.Emit(OpCodes.Br, labRetIsNull);
-						il.MarkLabel(labRetNoNull);
+						il.Emit(OpCodes.Br, labRetDone);
+						il.MarkLabel(labRetNull);
 						il.Emit(OpCodes.Pop);
 						il.Emit(OpCodes.Ldloc, retValueLocal);
-						il.MarkLabel(labRetIsNull);
+						il.MarkLabel(labRetDone);
 					}
 					else
 					{

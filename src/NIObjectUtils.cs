@@ -100,8 +100,8 @@ namespace NationalInstruments.LabVIEW
                 {
                     text = new StringBuilder();
                     text.AppendFormat("TARGET handle: 0x{0} ", ((IntPtr)m_ref).ToInt32().ToString("X"));
-                    int triD = AppDomain.GetCurrentThreadId();
-                    text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, triD.ToString());
+                    int threadId = AppDomain.GetCurrentThreadId();
+                    text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, threadId.ToString());
                     throw (new Exception(text.ToString(), e));
                 }
                 return (obj);
@@ -122,7 +122,7 @@ namespace NationalInstruments.LabVIEW
             else
             {
                 GCHandle h;
-                int triD;
+                int threadId;
                 StringBuilder text;
                 h = (GCHandle)m_ref;
                 try
@@ -133,8 +133,8 @@ namespace NationalInstruments.LabVIEW
                 {
                     text = new StringBuilder();
                     text.AppendFormat("DISPOSE handle: 0x{0} ", ((IntPtr)m_ref).ToInt32().ToString("X"));
-                    triD = AppDomain.GetCurrentThreadId();
-                    text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, triD.ToString());
+                    threadId = AppDomain.GetCurrentThreadId();
+                    text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, threadId.ToString());
                     throw (new System.Exception(text.ToString(), e));
                 }
             }
