@@ -506,7 +506,7 @@ namespace NationalInstruments.LabVIEW
       {
         *ppMethodList = null;
 
-        DNReflect.ListMethodsInClass(GetType(lvAssembly, new string((char*)typeName)), ppMethodList, bLoadMeths == 0 ? false : true);
+        DNReflect.ListMethodsInClass(GetType(lvAssembly, new string((char*)typeName)), ppMethodList, bLoadMeths != 0);
       }
       catch (Exception e)
       {
@@ -1346,8 +1346,7 @@ namespace NationalInstruments.LabVIEW
 
     private unsafe IntPtr GetFunctionPointerForDelegate(Delegate d)
     {
-      IntPtr fPtr = new IntPtr(strncpy(d, new IntPtr(0), 0));
-      return fPtr;
+      return new IntPtr(strncpy(d, IntPtr.Zero, 0));
     }
 
     #endregion

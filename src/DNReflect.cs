@@ -192,7 +192,7 @@ namespace NationalInstruments.LabVIEW
                 {
                     PropertyInfo pr;
 
-                    pr = (PropertyInfo)piAll[j];
+                    pr = piAll[j];
                     if (pr.GetIndexParameters().Length == 0)
                         continue;
 
@@ -237,7 +237,7 @@ namespace NationalInstruments.LabVIEW
             {
                 if (bLoadMeths)
                 {
-                    m = (MethodInfo)ms[i];
+                    m = ms[i];
                     if (m.IsPublic && !m.IsConstructor && (!m.IsSpecialName || al.IndexOf(m) >= 0) &&
                         (!bCheckIsGenericMethod || !DNReflect.IsGeneric(m)))
                     {

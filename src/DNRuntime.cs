@@ -164,8 +164,7 @@ namespace NationalInstruments.LabVIEW
 
                         object result = type.InvokeMember(propertyName, flags, null, null, null);
                         pParameter.Dispose();
-                        ObjectId resultId = new ObjectId(result);
-                        pParameter = resultId;
+                        pParameter = new ObjectId(result);
                     }
                     else
                     {
@@ -224,8 +223,7 @@ namespace NationalInstruments.LabVIEW
                             result = pInfo.GetValue(target, null);
                         }
                         
-                        ObjectId resultId = new ObjectId(result);
-                        pParameter = resultId;
+                        pParameter = new ObjectId(result);
 
                         // Map the result to the control it was obtained from.
                         if (syncInvoke != null && result != null &&
@@ -293,8 +291,7 @@ namespace NationalInstruments.LabVIEW
                             BindingFlags.FlattenHierarchy | BindingFlags.Public | BindingFlags.Static;
 
                         object result = type.InvokeMember(fieldName, flags, null, null, null);
-                        ObjectId resultId = new ObjectId(result);
-                        pParameter = resultId;
+                        pParameter = new ObjectId(result);
                     }
                     else
                     {
@@ -312,8 +309,7 @@ namespace NationalInstruments.LabVIEW
                     {
                         // Get the value of the field and marshal it back through the pass back object
                         Object result = fInfo.GetValue(target);
-                        ObjectId resultId = new ObjectId(result);
-                        pParameter = resultId;
+                        pParameter = new ObjectId(result);
                     }
                     else
                     {
@@ -527,12 +523,10 @@ namespace NationalInstruments.LabVIEW
                         Type[] argTypes = new Type[pInfo.Length];
                         for (int i=0; i < pInfo.Length; i++)
                         {
-                            ParameterInfo inf = pInfo[i];
-                            argTypes[i] = inf.ParameterType;
+                            argTypes[i] = pInfo[i].ParameterType;
                         }
 
-                        Type returnType;
-                        returnType = mInfo.ReturnType;
+                        Type returnType = mInfo.ReturnType;
 
                         // Create the type
                         CallbackInfo callbackInfo = new CallbackInfo();
@@ -598,8 +592,7 @@ namespace NationalInstruments.LabVIEW
         public unsafe void GetTypeInfoForObject(ObjectId objectId, IntPtr pTypeInfo)
         {
             LVTypeInfo *typeInfo = (LVTypeInfo*) pTypeInfo.ToPointer();
-            Type type;
-            type = objectId.Target.GetType();
+            Type type = objectId.Target.GetType();
             if (type.IsAbstract)
                 throw new Exception(string.Format(
                     "Type of object was returned as {0}, which is an abstract type.", type.FullName));
@@ -618,8 +611,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         public IntPtr GetIUnknownForObject(ObjectId objectId)
         {
-            IntPtr iOutUnk = Marshal.GetIUnknownForObject(objectId.Target);
-            return iOutUnk;
+            return Marshal.GetIUnknownForObject(objectId.Target);
         }
 
         //*********************************************************************
@@ -628,9 +620,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         public ObjectId GetObjectForIUnknown(IntPtr pIUnknown)
         {
-            object o = Marshal.GetObjectForIUnknown(pIUnknown);
-            ObjectId objectId = new ObjectId(o);
-            return objectId;
+            return new ObjectId(Marshal.GetObjectForIUnknown(pIUnknown));
         }
 
         //*********************************************************************
@@ -659,7 +649,7 @@ namespace NationalInstruments.LabVIEW
         public bool IsDownCastOK(ObjectId objectId, System.Type type)
         {
             object obj = objectId.Target;
-            return (type.IsInstanceOfType(obj) ? 1 : 0) != 0;
+            return type.IsInstanceOfType(obj);
         }
 
         //*********************************************************************

@@ -181,9 +181,7 @@ namespace NationalInstruments.LabVIEW
 					il.Emit(OpCodes.Pop);
 				il.Emit(OpCodes.Ret);
 
-				Type cbkHandlerType = tBuilder.CreateType();
-
-				return cbkHandlerType;
+				return tBuilder.CreateType();
 			}
 			else
 				throw new DNError(1000);

@@ -45,7 +45,7 @@ namespace NationalInstruments.LabVIEW
 
         public int ToNative()
         {
-            return ((int)((IntPtr)m_ref).ToInt64());
+            return ((int)m_ref.ToInt64());
         }
 
         public IntPtr ToIntPtr()
@@ -55,7 +55,7 @@ namespace NationalInstruments.LabVIEW
 
         public string ToString(string format)
         {
-            return (((IntPtr)m_ref).ToInt64().ToString(format));		// take the HEX value in hex (Treat it as unsigned)
+            return (m_ref.ToInt64().ToString(format));		// take the HEX value in hex (Treat it as unsigned)
         }
 
         public bool IsNull
@@ -99,7 +99,7 @@ namespace NationalInstruments.LabVIEW
                 catch (Exception e)
                 {
                     text = new StringBuilder();
-                    text.AppendFormat("TARGET handle: 0x{0} ", ((IntPtr)m_ref).ToInt32().ToString("X"));
+                    text.AppendFormat("TARGET handle: 0x{0} ", m_ref.ToInt32().ToString("X"));
                     int threadId = AppDomain.GetCurrentThreadId();
                     text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, threadId.ToString());
                     throw (new Exception(text.ToString(), e));
@@ -132,7 +132,7 @@ namespace NationalInstruments.LabVIEW
                 catch (Exception e)
                 {
                     text = new StringBuilder();
-                    text.AppendFormat("DISPOSE handle: 0x{0} ", ((IntPtr)m_ref).ToInt32().ToString("X"));
+                    text.AppendFormat("DISPOSE handle: 0x{0} ", m_ref.ToInt32().ToString("X"));
                     threadId = AppDomain.GetCurrentThreadId();
                     text.AppendFormat(" in domain [{0}] and thread {1}", AppDomain.CurrentDomain.FriendlyName, threadId.ToString());
                     throw (new System.Exception(text.ToString(), e));
@@ -148,13 +148,13 @@ namespace NationalInstruments.LabVIEW
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool operator ==(ObjectId a, ObjectId b)
         {
-            return (((IntPtr)a.m_ref == b.m_ref));
+            return ((a.m_ref == b.m_ref));
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         public static bool operator !=(ObjectId a, ObjectId b)
         {
-            return (((IntPtr)a.m_ref != b.m_ref));
+            return ((a.m_ref != b.m_ref));
         }
 
     }
@@ -201,18 +201,13 @@ namespace NationalInstruments.LabVIEW
                // typeinfo parm
                void* pLvData, IlvTypeDescriptor* td, Type type)
         {
-            ObjectId refNum;
-            object obj;
-
             if (pLvData == null)
             {
                 // immediate return if there is no input
                 return (ObjectId.Zero);
             }
 
-            obj = ConvertToObject(pLvData, td, type);
-            refNum = new ObjectId(obj);
-            return (refNum);
+            return (new ObjectId(ConvertToObject(pLvData, td, type)));
         }
 
         /// <summary>Returns whether the value returned from ConvertToDNType(ObjectId.???) would
@@ -323,7 +318,7 @@ namespace NationalInstruments.LabVIEW
         [return: MarshalAs(UnmanagedType.U1)]
         static public bool FromBoolCode(byte data)
         {
-            return ((data == (byte) 1) ? true : false);
+            return (data == 1);
         }
 
         unsafe static public string FromSubStringCode(SubStringRec* data)
@@ -882,7 +877,7 @@ namespace NationalInstruments.LabVIEW
 
         unsafe public static void HFree(IntPtr arg)
         {
-            if (arg != (IntPtr) 0)
+            if (arg != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(arg);
             }
@@ -923,8 +918,7 @@ namespace NationalInstruments.LabVIEW
 
         public static IntPtr ToBSTR(string arg)
         {
-            IntPtr valueParam = Marshal.StringToBSTR(arg);		// place this into a BSTR
-            return (valueParam);
+            return (Marshal.StringToBSTR(arg));		// place this into a BSTR
         }
 
         public static void FreeBSTR(IntPtr arg)
