@@ -148,7 +148,6 @@ namespace NationalInstruments.LabVIEW
         /// </summary>
         public bool HasInnerException
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return (m_innerException != null);

@@ -24,7 +24,6 @@ namespace NationalInstruments.LabVIEW
         /// <summary>
         /// Compare an assembly's simple name with the simple name in assemblyName, whatever its version.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool AssemblyEqualsIgnoreVersion(Assembly assembly, string assemblyName)
         {
             return string.Equals(assembly.GetName().Name, new AssemblyName(assemblyName).Name, StringComparison.OrdinalIgnoreCase);

@@ -112,7 +112,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         //*********************************************************************
         public static unsafe void GetMethodsOrConstrsInClass(System.Type type, LVMethList *pMethList, 
-            [MarshalAs(UnmanagedType.U1)] bool bLoadMeths)
+            bool bLoadMeths)
         {
             MethodInfo m;
             int nNumOfEntries;

@@ -162,7 +162,7 @@ namespace NationalInstruments.LabVIEW
         // Methods and constructors
         //*********************************************************************
         public static unsafe void ListMethodsInClass(System.Type type, LVMethList** ppMethodList,
-            [MarshalAs(UnmanagedType.U1)] bool bLoadMeths)
+            bool bLoadMeths)
         {
             *ppMethodList = (LVMethList*)DNObjUtils.Calloc((uint)sizeof(LVMethList));
             GetMethodsOrConstrsInClass(type, *ppMethodList, bLoadMeths);
@@ -207,13 +207,11 @@ namespace NationalInstruments.LabVIEW
             DNObjUtils.Free(pMethList);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsGeneric(MethodBase method)
         {
             return m_IsGenericMethodDefinitionInfo != null && (bool)m_IsGenericMethodDefinitionInfo.GetValue(method, null);
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool IsGeneric(System.Type type)
         {
             return m_IsGenericTypeDefinitionInfo != null && (bool)m_IsGenericTypeDefinitionInfo.GetValue(type, null);

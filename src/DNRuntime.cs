@@ -71,7 +71,7 @@ namespace NationalInstruments.LabVIEW
         // Creates an instance of type with the public constructor that matches the
         // parameters, under the runtime or design-time license context.
         //*********************************************************************
-        public void CreateInstance([MarshalAs(UnmanagedType.U1)] bool isDesigntime, System.Type type,
+        public void CreateInstance(bool isDesigntime, System.Type type,
             int[] flags, ref ObjectId[] parameters, ref ObjectId instance)
         {
             LicenseContext savedContext = LicenseManager.CurrentContext;
@@ -147,7 +147,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         public void InvokeProperty(int invokeType, System.Type type, 
             ObjectId objectId, string propertyName, System.Type propertyType, 
-            [MarshalAs(UnmanagedType.U1)] bool getProperty, ref ObjectId pParameter)
+            bool getProperty, ref ObjectId pParameter)
         {
             ISynchronizeInvoke syncInvoke = null;
             object target;
@@ -272,7 +272,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         public void GetSetField(int invokeType, System.Type type, 
             ObjectId objectId, string fieldName, 
-            [MarshalAs(UnmanagedType.U1)] bool getField, ref ObjectId pParameter)
+            bool getField, ref ObjectId pParameter)
         {
 
             try
@@ -423,7 +423,7 @@ namespace NationalInstruments.LabVIEW
 
         //*********************************************************************
         //*********************************************************************
-        public void RegisterEvent([MarshalAs(UnmanagedType.U1)] bool isRegister, 
+        public void RegisterEvent(bool isRegister, 
             System.Type type, ObjectId objectId, int eType, int eFlags, 
             string eventName, IntPtr viCBRef, IntPtr cookie, IntPtr userParam)
         {
@@ -635,7 +635,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         //*********************************************************************
         public unsafe void ConvertToLVType(ref ObjectId pDNDataObject, 
-            IntPtr iPLvData, IntPtr iTd, [MarshalAs(UnmanagedType.U1)] bool freeData)
+            IntPtr iPLvData, IntPtr iTd, bool freeData)
         {
             void *pLVData = (void *)iPLvData;
             IlvTypeDescriptor* pTd = (IlvTypeDescriptor *)iTd.ToPointer();
@@ -645,7 +645,6 @@ namespace NationalInstruments.LabVIEW
 
         //*********************************************************************
         //*********************************************************************
-        [return: MarshalAs(UnmanagedType.U1)]
         public bool IsDownCastOK(ObjectId objectId, System.Type type)
         {
             object obj = objectId.Target;

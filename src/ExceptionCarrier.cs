@@ -127,7 +127,6 @@ namespace NationalInstruments.LabVIEW
         
         public bool HasInnerException
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return (m_innerException != null);

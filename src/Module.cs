@@ -75,7 +75,7 @@ internal partial class Module
         } while (remaining != 0);
     }
 
-    public static unsafe void ShiftInt128(Int128* value, int count, [MarshalAs(UnmanagedType.U1)] bool arithmetic)
+    public static unsafe void ShiftInt128(Int128* value, int count, bool arithmetic)
     {
         long* words = (long*)value;
         ulong fill;

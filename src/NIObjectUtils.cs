@@ -60,7 +60,6 @@ namespace NationalInstruments.LabVIEW
 
         public bool IsNull
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return (m_ref == IntPtr.Zero);
@@ -69,7 +68,6 @@ namespace NationalInstruments.LabVIEW
 
         public bool IsNonNull
         {
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                 return (m_ref != IntPtr.Zero);
@@ -145,13 +143,11 @@ namespace NationalInstruments.LabVIEW
             return (m_ref.GetHashCode());
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool operator ==(ObjectId a, ObjectId b)
         {
             return ((a.m_ref == b.m_ref));
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool operator !=(ObjectId a, ObjectId b)
         {
             return ((a.m_ref != b.m_ref));
@@ -182,13 +178,11 @@ namespace NationalInstruments.LabVIEW
 
         unsafe public bool LVFreesCookies
         {
-            [param: MarshalAs(UnmanagedType.U1)]
             set
             {
                m_lvFreesCookies = value;
             }
 
-            [return: MarshalAs(UnmanagedType.U1)]
             get
             {
                return (m_lvFreesCookies);
@@ -215,7 +209,6 @@ namespace NationalInstruments.LabVIEW
         /// <param name="type">System.Type of the value</param>
         /// <returns>True if a copy of the value is created. Note that this
         /// method may return true in more cases than strictly necessary.</returns>
-        [return: MarshalAs(UnmanagedType.U1)]
         static public bool CreatesCopy(Type type)
         {
             if (type == null)
@@ -269,7 +262,6 @@ namespace NationalInstruments.LabVIEW
             return (data);
         }
 
-        [return: MarshalAs(UnmanagedType.U2)]
         static public char FromChar(ushort data)
         {
             return ((char) data);
@@ -315,7 +307,6 @@ namespace NationalInstruments.LabVIEW
             return (new decimal(data));
         }
 
-        [return: MarshalAs(UnmanagedType.U1)]
         static public bool FromBoolCode(byte data)
         {
             return (data == 1);
@@ -362,7 +353,7 @@ namespace NationalInstruments.LabVIEW
 
         
         static private void IncIndices(int[] indices, int numDims, int curDim, ArrayBounds[] boundsArray,
-                                        [MarshalAs(UnmanagedType.U1)] bool fromLeftMost)
+                                        bool fromLeftMost)
         {
 
             if ((indices[curDim] - boundsArray[curDim].lBound) >= (boundsArray[curDim].numElems - 1))
@@ -550,7 +541,6 @@ namespace NationalInstruments.LabVIEW
         }
         
         
-        [return: MarshalAs(UnmanagedType.U1)]
         unsafe static private bool CopyFromPrimativeArray(Array pArray, byte* arrP)
         {
             Type elementType;
@@ -773,7 +763,6 @@ namespace NationalInstruments.LabVIEW
         /// <param name="assemblyName">Simple name of the assembly</param>
         /// <returns>True if the type's fullname matches the typeName and the type's assembly name matches the
         /// assemblyName.</returns>
-        [return: MarshalAs(UnmanagedType.U1)]
         public static bool TypeEqualsIgnoreVersion(Type full, string typeName, string assemblyName)
         {
             // Compare the type names by value
