@@ -129,9 +129,10 @@ namespace NationalInstruments.LabVIEW.Tests
             Assert.True(info.m_nameSpaces == null);
 
             info.nameChars = (ushort*)Str(WindowsForms);
-            Assert.Equal(0, Call(Slot.ListClassesInAssembly, (IntPtr)(&info), (int)(ClassFlags.Control | ClassFlags.Creatable)));
+            int controlFlags = (int)(ClassFlags.Control | ClassFlags.Creatable);
+            Assert.Equal(0, Call(Slot.ListClassesInAssembly, (IntPtr)(&info), controlFlags));
             LVClassInfo[] controls = Enumerable.Range(0, info.m_numNameSpaces).SelectMany(i => Enumerable.Range(0, pInfo->m_nameSpaces[i].m_numClasses).Select(j => pInfo->m_nameSpaces[i].m_classes[j])).ToArray();
-            Assert.All(controls, c => Assert.Equal(3, c.m_flags & 3));
+            Assert.All(controls, c => Assert.Equal(controlFlags, c.m_flags & controlFlags));
             string[] names = controls.Select(c => Str(c.m_name)).ToArray();
             Assert.Contains("System.Windows.Forms.Button", names);
             Assert.DoesNotContain("System.Windows.Forms.Timer", names);
