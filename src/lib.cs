@@ -31,19 +31,17 @@ namespace NationalInstruments.LabVIEW
 
 		public int CompareTo(object obj)
 		{
-			MyClassInfo as2;
-			as2 = obj as MyClassInfo;
-			if (as2 != null) 
-				return m_name.CompareTo(as2.m_name);
+			MyClassInfo other = obj as MyClassInfo;
+			if (other != null) 
+				return m_name.CompareTo(other.m_name);
 			throw new System.ArgumentException();
 		}
 
 		public override bool Equals(Object obj)
 		{
-			MyClassInfo as2;
-			as2 = obj as MyClassInfo;
-			if (as2 != null) 
-				return (m_name.CompareTo(as2.m_name)==0);
+			MyClassInfo other = obj as MyClassInfo;
+			if (other != null) 
+				return (m_name.CompareTo(other.m_name)==0);
 			return false;
 		}
 	}
@@ -72,19 +70,17 @@ namespace NationalInstruments.LabVIEW
 
 		public int CompareTo(object obj)
 		{
-			NSpaceInfo as2;
-			as2 = obj as NSpaceInfo;
-			if (as2 != null) 
-				return m_namespace.CompareTo(as2.m_namespace);
+			NSpaceInfo other = obj as NSpaceInfo;
+			if (other != null) 
+				return m_namespace.CompareTo(other.m_namespace);
 			throw new System.ArgumentException();
 		}
 
 		public override bool Equals(Object obj)
 		{
-			NSpaceInfo as2;
-			as2 = obj as NSpaceInfo;
-			if (as2 != null) 
-				return (m_namespace.CompareTo(as2.m_namespace)==0);
+			NSpaceInfo other = obj as NSpaceInfo;
+			if (other != null) 
+				return (m_namespace.CompareTo(other.m_namespace)==0);
 			return false;
 		}
 	}
