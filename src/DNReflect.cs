@@ -333,7 +333,7 @@ namespace NationalInstruments.LabVIEW
         //*********************************************************************
         private static unsafe LVParamInfo* GetParameterInfo(ParameterInfo parameterInfo)
         {
-            System.Type paramTypeInfo;
+            System.Type paramType;
             int flags = 0;
             string parameterName = parameterInfo.Name;
             if ((parameterName == null) || (parameterName.Length == 0))
@@ -343,12 +343,12 @@ namespace NationalInstruments.LabVIEW
                 parameterName = "p" + position.ToString();
             }
 
-            paramTypeInfo = parameterInfo.ParameterType;
+            paramType = parameterInfo.ParameterType;
 
             //------------------------------------------
             // Attributes Adjust Flags
             //------------------------------------------
-            if (paramTypeInfo.IsByRef)
+            if (paramType.IsByRef)
             {
                 // ParameterFlags.IsOut, ParameterFlags.IsIn, ParameterFlags.IsRetVal
                 // even if the attributes are not defined, when we have a ByRef we want to at least have
@@ -375,8 +375,8 @@ namespace NationalInstruments.LabVIEW
             // we do not want to try to mess with references
             if (!((flags & (int) ParameterFlags.IsOut) == (int) ParameterFlags.IsOut))
             {
-                if (!paramTypeInfo.IsValueType && LVConvert.CreatesCopy(paramTypeInfo) &&
-                    !paramTypeInfo.Equals(typeof(string)))
+                if (!paramType.IsValueType && LVConvert.CreatesCopy(paramType) &&
+                    !paramType.Equals(typeof(string)))
                 {
                     flags |= (int) ParameterFlags.DNObject;
                 }
@@ -390,7 +390,7 @@ namespace NationalInstruments.LabVIEW
                 flags |= (int) ParameterFlags.IsOptional;
             }
 
-            return DNReflect.GetParameterInfo(parameterName, paramTypeInfo, flags);
+            return DNReflect.GetParameterInfo(parameterName, paramType, flags);
         }
     }
 }

@@ -172,8 +172,8 @@ namespace NationalInstruments.LabVIEW
                             BindingFlags.Public | BindingFlags.Static |
                             BindingFlags.FlattenHierarchy;
 
-                        object[] pparameters = new object[]{pParameter.Target};
-                        type.InvokeMember(propertyName, flags, null, null, pparameters);
+                        object[] values = new object[]{pParameter.Target};
+                        type.InvokeMember(propertyName, flags, null, null, values);
                     }
                 }
                 else // MethodInvokeType.FromVI
