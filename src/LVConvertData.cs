@@ -247,6 +247,8 @@ namespace NationalInstruments.LabVIEW
             TypeCode valueCode = (value == null) ? TypeCode.Empty : Type.GetTypeCode(value.GetType());
             if (valueCode < TypeCode.Boolean || valueCode > TypeCode.Decimal)
                 throw (WrongKind(value, typeCode));
+            if (value is char)
+                value = (ushort)(char)value;
             switch (typeCode)
             {
                 case LVTypeCode.I8: *(sbyte*)pLvData = Convert.ToSByte(value); break;

@@ -119,6 +119,9 @@ namespace NationalInstruments.LabVIEW.Tests
             uint back = 0;
             ToLV(DayOfWeek.Saturday, TD(0x17), &back);
             Assert.Equal(6u, back);
+            double code = 0;
+            ToLV('A', TD(0x0A), &code);
+            Assert.Equal(65.0, code);
         }
 
         [Fact]
