@@ -764,9 +764,11 @@ namespace NationalInstruments.LabVIEW
           if (bitmap == null)
           {
             bitmap = new System.Drawing.Bitmap(image);
+            image.Dispose();
           }
 
           phIconIntPtr = bitmap.GetHicon();
+          bitmap.Dispose();
         }
 
         *phIcon = (HICON__*)phIconIntPtr.ToPointer();
