@@ -744,7 +744,9 @@ namespace NationalInstruments.LabVIEW
                     Uri uri = new Uri(path);
                     if (uri.IsFile)
                     {
-                        path = new string((char*)ToUnicodeString(uri.LocalPath));
+                        ushort* unicodePath = ToUnicodeString(uri.LocalPath);
+                        path = new string((char*)unicodePath);
+                        FreeUnicodeString(unicodePath);
                     }
                     else
                     {
